@@ -29,7 +29,7 @@ namespace BlueTooth1
             SAKLabel.Text              = " SAK : 0x" + mISO14443A_TAG.SAK;
         }
 
-        private void ListDataChanged(object sender, SelectedItemChangedEventArgs e)
+        private void ListDataChanged(object sender, System.EventArgs e)
         {
             // This runs whenever a recycled cell gets new data. Any popup still open could then
             // point at a row that has been replaced, so all open popups are closed without

@@ -7,7 +7,6 @@ using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Extensions;
 using Rg.Plugins.Popup.Services;
 using BlueTooth1.Utility;
-using BlueTooth1.Service;
 using BlueTooth1.Model;
 
 namespace BlueTooth1

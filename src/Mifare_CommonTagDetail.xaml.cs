@@ -46,7 +46,7 @@ namespace BlueTooth1
         /// Closes the progress popup left open by a refresh once the list cells are rebound with
         /// the new data.
         /// </summary>
-        private void ListDataChanged(object sender, SelectedItemChangedEventArgs e)
+        private void ListDataChanged(object sender, EventArgs e)
         {
             if (Rg.Plugins.Popup.Services.PopupNavigation.PopupStack.Count > 0)
             {
@@ -54,7 +54,7 @@ namespace BlueTooth1
             } 
         }
         
-        async private void RefreshEvent(object sender, SelectedItemChangedEventArgs e)
+        async private void RefreshEvent(object sender, EventArgs e)
         {
             MyProgressDialog warning = new MyProgressDialog("Refreshing ...", false);
             await Navigation.PushPopupAsync(warning);

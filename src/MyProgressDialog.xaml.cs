@@ -5,7 +5,6 @@ using Xamarin.Forms.Xaml;
 
 using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Animations;
-using Rg.Plugins.Popup.Events;
 
 namespace BlueTooth1
 {

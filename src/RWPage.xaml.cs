@@ -52,7 +52,7 @@ namespace BlueTooth1 {
             for(int i = 0; i < TagUtility.SpecifyStr.Length; i++) {
                 xx = xx.Replace(TagUtility.SpecifyStr[i], "");
             }
-            string aaa = TagUtility.InsertInteralStrToOriginalStr(xx, " ");
+            System.Text.StringBuilder aaa = TagUtility.InsertInteralStrToOriginalStr(xx, " ");
             byte[] data = TagUtility.StringArrayToByteArray(aaa);
             writeCharacteristics.WriteAsync(data);
         }
@@ -121,7 +121,7 @@ namespace BlueTooth1 {
             adapter.DeviceConnected += OnDeviceDiscovered;
            
             try {
-                var progressDialog = new MyProgressDialog($"Connecting to  {device.Name}...");
+                var progressDialog = new MyProgressDialog($"Connecting to  {device.Name}...", false);
                  await Navigation.PushPopupAsync(progressDialog);
 
                 await adapter.ConnectToDeviceAsync(device);

@@ -1,6 +1,4 @@
-using BlueTooth1.Adapter;
 using BlueTooth1.Model;
-using BlueTooth1.PopupPage;
 using BlueTooth1.Utility;
 using System;
 using Plugin.BLE;

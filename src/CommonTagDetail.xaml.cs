@@ -54,7 +54,7 @@ namespace BlueTooth1
             // Pages 0 and 1 are refused here no matter what their Lock flag says.
             if (value.Seq<2)
             {
-                DisplayAlert("ERROR","You Cannot Write Value To The Page","OK");
+                TagDetailsPage.mTagDetailsPage.DisplayAlert("ERROR","You Cannot Write Value To The Page","OK");
                 return;
             }
 

@@ -36,6 +36,7 @@ namespace BlueTooth1 {
             myActivityIndicator.IsRunning = true;
             MessagingCenter.Subscribe<DetectTagPage, MessageEnum>(this, "DETECT", DetectTagHandle);
             MessagingCenter.Subscribe<DetectTagPage, TagClassifyEnum>(this, "JumpToPage", JumpToPage);
+            MessagingCenter.Subscribe<DetectTagPage, string>(this, "ShowDialog", ShowDialog);
 
             // DeviceConnectEnable is true only after JumpToPage, meaning the page reappears on
             // return from TagDetailsPage with the connection still open; in that case
@@ -84,6 +85,7 @@ namespace BlueTooth1 {
             myActivityIndicator.IsRunning = false;
             MessagingCenter.Unsubscribe<DetectTagPage, MessageEnum>(this, "DETECT");
             MessagingCenter.Unsubscribe<DetectTagPage, TagClassifyEnum>(this, "JumpToPage");
+            MessagingCenter.Unsubscribe<DetectTagPage, string>(this, "ShowDialog");
 
             if(notifyCharacteristics != null) {
                 notifyCharacteristics.ValueUpdated -= CharacteristicNotifyOnValueUpdated;
@@ -354,6 +356,16 @@ namespace BlueTooth1 {
                         Navigation.PushAsync(tagDetailsPage, true);
                         break;
                 }
+            });
+        }
+
+        /// <summary>
+        /// Shows a message of a tag class (e.g. an unknown ATQA/SAK); polling resumes once it is closed.
+        /// </summary>
+        void ShowDialog(object sender, string message) {
+            Device.BeginInvokeOnMainThread(async () => {
+                await DisplayAlert("Message", message, "OK");
+                MessagingCenter.Send<DetectTagPage, MessageEnum>(this, "DETECT", MessageEnum.DetectISO14443A);
             });
         }
 

@@ -35,8 +35,8 @@ namespace BlueTooth1
             }
                 
             IDLabel.Text = " ID : " + Utility.TagUtility.InsertInteralStrToOriginalStr(mMifare_TAG.UID, ":");
-            ATQALabel.Text = " AFI : 0x" + mMifare_TAG.ATQA;
-            SAKLabel.Text = " DSFID : 0x" + mMifare_TAG.SAK;
+            ATQALabel.Text = " ATQA : 0x" + mMifare_TAG.ATQA;
+            SAKLabel.Text = " SAK : 0x" + mMifare_TAG.SAK;
 
             // Closes any progress popup still shown from the read that led to this page.
             PopupNavigation.PopAllAsync(false);
@@ -77,7 +77,7 @@ namespace BlueTooth1
             // other row opens the write popup for its block.
             if (block.BlockNum < 1)
             {
-                await DisplayAlert("ERROR", "You Cannot Write Value To The Page", "OK");
+                await TagDetailsPage.mTagDetailsPage.DisplayAlert("ERROR", "You Cannot Write Value To The Page", "OK");
 
             }
             else

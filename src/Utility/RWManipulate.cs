@@ -213,6 +213,7 @@ namespace BlueTooth1.Utility
                 return;
             }
             byte[] uidData = TagUtility.StringArrayToByteArray(TagUtility.InsertInteralStrToOriginalStr(uid, " "));
+            KeyData = TagUtility.UpperRemoveSpecifyStr(KeyData);
             byte[] KeyDataArray = TagUtility.StringArrayToByteArray(TagUtility.InsertInteralStrToOriginalStr(KeyData, " "));
             // A uid longer than 4 bytes is sent as 7 bytes, so it must give at least 7; otherwise
             // exactly its first 4 bytes are sent. KeyData must give at least 6 bytes.
@@ -223,9 +224,7 @@ namespace BlueTooth1.Utility
                     // Runs ISO 14443A detection first so the card is selected before the sector
                     // read frame is sent.
                     await writeCharacteristics.WriteAsync(TagUtility.addXORChecksum(new byte[] { 0x03, 0x03, 0x00 }));
-                    // The length byte stays 0x0E for both uid sizes even though the frame lengths
-                    // differ.
-                    await writeCharacteristics.WriteAsync(TagUtility.addXORChecksum(new byte[] { 0x0E, 0x07, 0x00, specifySectorNum,
+                    await writeCharacteristics.WriteAsync(TagUtility.addXORChecksum(new byte[] { 0x11, 0x07, 0x00, specifySectorNum,
                                     KeyDataArray[0], KeyDataArray[1], KeyDataArray[2], KeyDataArray[3], KeyDataArray[4], KeyDataArray[5],
                                     uidData[0], uidData[1], uidData[2], uidData[3], uidData[4], uidData[5], uidData[6]}));
                 }

@@ -25,8 +25,8 @@ namespace Plugin.BLE.Simulated
 
     public class SimulatedAdapter : IAdapter
     {
-        public static int DiscoveryDelay = 300;
-        public static int ScanTimeout = 3000;
+        const int DiscoveryDelay = 300;
+        const int ScanTimeout = 3000;
         readonly SimulatedDevice device;
         CancellationTokenSource scan;
 

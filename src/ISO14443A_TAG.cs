@@ -201,6 +201,7 @@ namespace BlueTooth1
                 // requests.
                 this.updatedTimes = (Convert.ToInt16(Math.Ceiling((double)BlockCounts / 4)));
                 this.updatedFixedTimes = this.updatedTimes;
+                this.specifyblockToRead = 0;
                 RWManipulate.readISO14443AFourBlocks(device, this.writeCharacteristics, (byte)0x00);
             }
         }
@@ -244,8 +245,7 @@ namespace BlueTooth1
         //******************Mifare_1K*************************//
         //****************************************************//
         {
-            // On a checksum mismatch, the request is re-sent at specifyblockToRead. That field is
-            // only set on the ISO14443A path, so here it holds whatever value it was last given.
+            // On a checksum mismatch during a read, the sector being read is asked for again.
             if (TagUtility.isCRCCheck(tempList))
             {
                 // Status codes 02 08 (write success) and 04 F7 (write fail) are checked before the
@@ -268,11 +268,10 @@ namespace BlueTooth1
                         myBlockValues.Add(tempList[i]);
                     }
                     updatedTimes--;
-                    if (updatedTimes > 0)
+                    if (updatedTimes > 0 || (tempList[0].Equals("04") && tempList[1].Equals("F8")))
                     {
-                        // A 04 F8 status arriving mid-sequence aborts the whole read and discards
-                        // the partial data. The same status on the final sector is stored as data
-                        // instead.
+                        // A 04 F8 status on any sector aborts the whole read and discards the
+                        // partial data.
                         if (tempList[0].Equals("04") && tempList[1].Equals("F8"))
                         {
                             updatedTimes = 0;
@@ -300,9 +299,10 @@ namespace BlueTooth1
                     }
                 }
             }
-            else
+            else if (updatedTimes > 0)
             {
-                RWManipulate.readISO14443AFourBlocks(device, this.writeCharacteristics, BitConverter.GetBytes(specifyblockToRead)[0]);
+                int needHandleIndex = updatedFixedTimes - updatedTimes;
+                RWManipulate.readMiFareSector(device, this.writeCharacteristics, KeyDataList[needHandleIndex].Type, BitConverter.GetBytes(needHandleIndex)[0], KeyDataList[needHandleIndex].Value, UID);
             }
         }
 
@@ -347,7 +347,7 @@ namespace BlueTooth1
                 }
                 else
                 {
-                    if (updatedTimes > 0)
+                    if (updatedTimes > 0 || (tempList[0].Equals("04") && tempList[1].Equals("FB")))
                     {
                         if (tempList[0].Equals("04") && tempList[1].Equals("FB"))
                         {

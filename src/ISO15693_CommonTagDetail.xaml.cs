@@ -51,7 +51,10 @@ namespace BlueTooth1
 		private async void removeAllDialog()
 		{
 			await Task.Delay(500);
-			await PopupNavigation.PopAllAsync(false);
+			if (PopupNavigation.PopupStack.Count > 0)
+			{
+				await PopupNavigation.PopAllAsync(false);
+			}
 		}
 
 

@@ -91,13 +91,12 @@ namespace BlueTooth1 {
         }
 
         /// <summary>
-        /// Raised off the UI thread, so the label update is marshalled to the main thread. A value
-        /// of 01-0A becomes "01 0A" plus a newline.
+        /// Raised off the UI thread, so the log and the label are updated on the main thread, where
+        /// Clear resets them. A value of 01-0A becomes "01 0A" plus a newline.
         /// </summary>
         void CharacteristicNotifyOnValueUpdated(object sender, CharacteristicUpdatedEventArgs characteristicUpdatedEventArgs) {
             string data = characteristicUpdatedEventArgs.Characteristic.Value.ToHexString().Replace("-", " ") + "\n";
-            temp += data;
-            Device.BeginInvokeOnMainThread(() => { show.Text = temp; });
+            Device.BeginInvokeOnMainThread(() => { temp += data; show.Text = temp; });
         }
 
         async void DisconnectDevice() {

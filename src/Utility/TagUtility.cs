@@ -14,7 +14,7 @@ namespace BlueTooth1.Utility
         /// Characters removed from hex input, covering letters G-Z and punctuation. The input is
         /// upper-cased first, so lowercase letters are removed too.
         /// </summary>
-        public static string[] SpecifyStr = { " ",  "*", ".", "~", "`", "!", "@", "#", "$", "%", "^", "&", "(", ")", "_", "-", "+", "{", "}", "[", "]", ":", ";", "\"", "\"", "<", ">", "?", "/", "|", "\\", "G", "H", "I", "J", "K", "L", "M", "N", "O", "P", "Q", "R", "S", "T", "U", "V", "W", "X", "Y", "Z" };
+        public static string[] SpecifyStr = { " ",  "*", ".", "~", "`", "!", "@", "#", "$", "%", "^", "&", "(", ")", "_", "-", "+", "{", "}", "[", "]", ":", ";", "\"", "'", ",", "=", "<", ">", "?", "/", "|", "\\", "G", "H", "I", "J", "K", "L", "M", "N", "O", "P", "Q", "R", "S", "T", "U", "V", "W", "X", "Y", "Z" };
 
         /// <summary>
         /// This length is shared across all instances and reset only when a reply completes. If a
@@ -35,9 +35,9 @@ namespace BlueTooth1.Utility
             {
                 mList.Add(packages[i]);
             }
-            // This uses exact equality. If a fragment overshoots the expected count, the check
-            // never returns true and mList keeps growing.
-            if (mList.Count == (UpdatedMessageLength + 1))
+            // A fragment that overshoots the expected count (e.g. two replies in one notification)
+            // completes the reply too, instead of leaving the length stale.
+            if (mList.Count >= (UpdatedMessageLength + 1))
             {
                 UpdatedMessageLength = 0;
                 return true;

@@ -31,15 +31,17 @@ namespace BlueTooth1.Tests
             }
         }
 
-        [Fact]
-        public void MifareSectorRefusedMidwayAbortsTheReadAndAsksForTheKey()
+        [Theory]
+        [InlineData(23)]
+        [InlineData(63)]
+        public void MifareSectorRefusedAbortsTheReadAndAsksForTheKey(int trailer)
         {
             using (var s = new AppSession())
             {
-                // Sector 5 has another key A: its read is refused (04 F8) after sectors 0-4 were read.
+                // Sector 5 (or the last, 15) has another key A: its read is refused (04 F8) after the sectors before it were read.
                 File.WriteAllLines(s.TagPath, SampleTag("mifare1k_4byte.tag", memory =>
                 {
-                    memory[23] = "A0 A1 A2 A3 A4 A5 FF 07 80 69 FF FF FF FF FF FF";
+                    memory[trailer] = "A0 A1 A2 A3 A4 A5 FF 07 80 69 FF FF FF FF FF FF";
                     return memory;
                 }));
                 s.Do("tap SCAN THE DEVICE", "wait Read Incompleted, Please Try Again ! 15", "tap OK", "wait [Sector 0 KeyA]");

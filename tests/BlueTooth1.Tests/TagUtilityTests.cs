@@ -34,6 +34,9 @@ namespace BlueTooth1.Tests
             Assert.Equal(67, joined.Count);
             Assert.True(TagUtility.isCRCCheck(joined));
 
+            var two = new List<string>();
+            Assert.True(TagUtility.isLengthCheck(new byte[] { 0x02, 0x05, 0x07, 0x02, 0x08, 0x0A }, two));
+
             var next = new List<string>();
             Assert.True(TagUtility.isLengthCheck(new byte[] { 0x02, 0x05, 0x07 }, next));
             Assert.Equal(new[] { "02", "05", "07" }, next);

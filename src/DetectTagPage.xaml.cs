@@ -45,8 +45,8 @@ namespace BlueTooth1 {
             if(!DeviceConnectEnable) {
                 try {
                     if(adapter != null) {
-                        //指定帶入Function來建立EventHandler連結 (Function帶入OnDeviceDiscovered, OnDeviceConnectionLost)
-                        adapter.DeviceConnected += OnDeviceDiscovered;
+                        //指定帶入Function來建立EventHandler連結 (Function帶入OnDeviceConnected, OnDeviceConnectionLost)
+                        adapter.DeviceConnected += OnDeviceConnected;
                         adapter.DeviceConnectionLost += OnDeviceConnectionLost;
 
                         MyProgressDialog myDialog = new MyProgressDialog(string.Format("Connecting to  {0}...", device.Name), false);
@@ -73,7 +73,7 @@ namespace BlueTooth1 {
                     await Navigation.PopToRootAsync();
                 } else {
                     notifyCharacteristics.ValueUpdated += CharacteristicNotifyOnValueUpdated;
-                    //指定帶入Function來建立EventHandler連結 (Function帶入OnDeviceDiscovered, OnDeviceConnectionLost)
+                    //指定帶入Function來建立EventHandler連結 (Function帶入OnDeviceConnected, OnDeviceConnectionLost)
                     adapter.DeviceConnectionLost += OnDeviceConnectionLost;
                     MessagingCenter.Send<DetectTagPage, MessageEnum>(this, "DETECT", MessageEnum.DetectISO14443A);
                 }
@@ -93,10 +93,10 @@ namespace BlueTooth1 {
             adapter.DeviceConnectionLost -= OnDeviceConnectionLost;
 
             // DeviceConnected is detached whenever the page leaves, so returning to this page does
-            // not attach OnDeviceDiscovered twice and connect twice.
+            // not attach OnDeviceConnected twice and connect twice.
             if(device.State != DeviceState.Connected) {
-                //解除 EventHandler 連結 (Function帶入OnDeviceDiscovered, OnDeviceConnectionLost) -> 防止重複連線
-                adapter.DeviceConnected -= OnDeviceDiscovered;
+                //解除 EventHandler 連結 (Function帶入OnDeviceConnected, OnDeviceConnectionLost) -> 防止重複連線
+                adapter.DeviceConnected -= OnDeviceConnected;
             } else {
                 if(Rg.Plugins.Popup.Services.PopupNavigation.PopupStack.Count > 0) {
                     await Rg.Plugins.Popup.Services.PopupNavigation.PopAllAsync();
@@ -107,8 +107,8 @@ namespace BlueTooth1 {
                     if(notifyCharacteristics != null) {
                         await notifyCharacteristics.StopUpdatesAsync();
                     }
-                    //解除 EventHandler 連結 (Function帶入OnDeviceDiscovered, OnDeviceConnectionLost) -> 防止重複連線
-                    adapter.DeviceConnected -= OnDeviceDiscovered;
+                    //解除 EventHandler 連結 (Function帶入OnDeviceConnected, OnDeviceConnectionLost) -> 防止重複連線
+                    adapter.DeviceConnected -= OnDeviceConnected;
                     DisconnectDevice();
                 }
             }
@@ -147,7 +147,7 @@ namespace BlueTooth1 {
             }
             myActivityIndicator.IsVisible = false;
             myActivityIndicator.IsRunning = false;
-            //解除 EventHandler 連結 (Function帶入OnDeviceDiscovered, OnDeviceConnectionLost) -> 防止重複連線
+            //解除 EventHandler 連結 (Function帶入OnDeviceConnected, OnDeviceConnectionLost) -> 防止重複連線
             adapter.DeviceConnectionLost -= OnDeviceConnectionLost;
             MyProgressDialog mydialog = new MyProgressDialog("Safe To Closing ...", false);
             await Navigation.PushPopupAsync(mydialog);
@@ -161,7 +161,7 @@ namespace BlueTooth1 {
             await Navigation.PopToRootAsync();
         }
 
-        async void OnDeviceDiscovered(object sender, DeviceEventArgs e) {
+        async void OnDeviceConnected(object sender, DeviceEventArgs e) {
             device = e.Device;
             try {
                 // The service and both characteristics use fixed UUIDs: cdd1 for notifications and

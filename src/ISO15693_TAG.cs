@@ -44,7 +44,7 @@ namespace BlueTooth1
             writeCharacteristics = write;
 
             ClassName = "ISO15693";
-            ResponseStrLength = HEXtoINTStr(tempStr[0]);
+            ResponseStrLength = HEXStrtoINT(tempStr[0]);
 			// Only an answer whose first byte is 0x0B is parsed; any other length leaves AFI,
 			// DSFID and UID null and marks the read failed.
 			if(ResponseStrLength != 0x0B)
@@ -67,7 +67,7 @@ namespace BlueTooth1
 
 
 
-        public int HEXtoINTStr(string str)
+        public int HEXStrtoINT(string str)
         {
             return Convert.ToInt32(str, 16);
         }

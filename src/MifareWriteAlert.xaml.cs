@@ -18,7 +18,7 @@ namespace BlueTooth1
         private byte specifyblock, sectorNum;
         private bool KeyBlockEnable;
         private string blockData = "";
-        private ObservableCollection<PickerItems> objClassList;
+        private ObservableCollection<PickerItems> keyItemList;
 
 		public MifareWriteAlert (ITag tag , MifareBlockClass myMifareBlockClass)
         {
@@ -66,27 +66,27 @@ namespace BlueTooth1
             }
 
             //PickList
-            this.objClassList = new ObservableCollection<PickerItems>();
-            this.objClassList.Add(new PickerItems() { Name = "Default Key", Value = "FFFFFFFFFFFF" });
-            this.objClassList.Add(new PickerItems() { Name = "Zero Key", Value = "000000000000" });
-            this.objClassList.Add(new PickerItems() { Name = "NFC Key", Value = "010203040506" });
+            this.keyItemList = new ObservableCollection<PickerItems>();
+            this.keyItemList.Add(new PickerItems() { Name = "Default Key", Value = "FFFFFFFFFFFF" });
+            this.keyItemList.Add(new PickerItems() { Name = "Zero Key", Value = "000000000000" });
+            this.keyItemList.Add(new PickerItems() { Name = "NFC Key", Value = "010203040506" });
 
-            ObservableCollection<String> obSrNughaNameList = new ObservableCollection<String>();
+            ObservableCollection<String> keyNameList = new ObservableCollection<String>();
 
-            foreach (var item in this.objClassList)
+            foreach (var item in this.keyItemList)
             {
-                obSrNughaNameList.Add(item.Name);
+                keyNameList.Add(item.Name);
             }
             // The picker lists only the names. PickerSelectKey maps the chosen index back to
-            // objClassList, so both lists must keep the same order.
-            PickerKey.ItemsSource = obSrNughaNameList;
+            // keyItemList, so both lists must keep the same order.
+            PickerKey.ItemsSource = keyNameList;
 
         }
 
         void PickerSelectKey(Object sender, EventArgs e)
         {
             int index = ((Picker)sender).SelectedIndex;
-            KeyValue.Text = this.objClassList[index].Value;
+            KeyValue.Text = this.keyItemList[index].Value;
         }
 
         void OnKeyChanged(object sender, System.EventArgs e)

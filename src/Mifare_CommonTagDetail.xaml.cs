@@ -56,8 +56,8 @@ namespace BlueTooth1
         
         async private void RefreshEvent(object sender, EventArgs e)
         {
-            MyProgressDialog warning = new MyProgressDialog("Refreshing ...", false);
-            await Navigation.PushPopupAsync(warning);
+            MyProgressDialog refreshingDialog = new MyProgressDialog("Refreshing ...", false);
+            await Navigation.PushPopupAsync(refreshingDialog);
 
             // Sector 0 Key A is taken as typed. The progress popup opened above stays up until a
             // later rebind closes it.
@@ -82,8 +82,8 @@ namespace BlueTooth1
             }
             else
             {
-                MifareWriteAlert warning = new MifareWriteAlert(mMifare_TAG, block);
-                await Navigation.PushPopupAsync(warning);
+                MifareWriteAlert writeAlert = new MifareWriteAlert(mMifare_TAG, block);
+                await Navigation.PushPopupAsync(writeAlert);
             }
         }
         public void CustomBlock(List<Model.MifareBlockClass> mBlockValues, string mFirstValue, string mData, string mASCIIContent, byte mBlockNum,
@@ -108,10 +108,10 @@ namespace BlueTooth1
                 // not reached.
                 if (i + 64 <= mBlockValues.Count)
                 {
-                    String mecMapHEX = Utility.TagUtility.INTtoHEXStr(SectorIndex);
+                    String sectorIndexHex = Utility.TagUtility.INTtoHEXStr(SectorIndex);
                     // The sector header row has block number 0, so tapping it shows the write
                     // error alert.
-                    CustomBlock(tags, "Sec", SectorIndex + " ( 0x" + mecMapHEX + " )", "", 0, "NULL", false, BitConverter.GetBytes(SectorIndex)[0]);
+                    CustomBlock(tags, "Sec", SectorIndex + " ( 0x" + sectorIndexHex + " )", "", 0, "NULL", false, BitConverter.GetBytes(SectorIndex)[0]);
 
                     String mBlockAllData = "";
                     byte mBlockNumTemp = 0;
@@ -174,12 +174,12 @@ namespace BlueTooth1
                     CustomBlock(tags, "[" + keyNumHex + "]", keyAValue, "Key A", mBlockNumTemp, mBlockAllData, true, BitConverter.GetBytes(SectorIndex)[0]);
                     mBlockNum++;//add block number;
 
-                    String CSValue = "";
+                    String accessBitsValue = "";
                     for (int j = i + 3 * 16 + 6; j < i + 3 * 16 + 10; j++)
                     {
-                        CSValue = CSValue + mBlockValues[j] + " ";
+                        accessBitsValue = accessBitsValue + mBlockValues[j] + " ";
                     }
-                    CustomBlock(tags, "", CSValue, "Access Bits", mBlockNumTemp, mBlockAllData, true, BitConverter.GetBytes(SectorIndex)[0]);
+                    CustomBlock(tags, "", accessBitsValue, "Access Bits", mBlockNumTemp, mBlockAllData, true, BitConverter.GetBytes(SectorIndex)[0]);
 
                     String keyBValue = "";
                     for (int j = i + 3 * 16 + 10; j < i + 3 * 16 + 16; j++)

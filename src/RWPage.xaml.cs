@@ -48,12 +48,12 @@ namespace BlueTooth1 {
         /// the bytes. Throws if tapped before the write characteristic has been found.
         /// </summary>
         void Send(object sender, EventArgs e) {
-            string xx = InputText.Text;
+            string hexText = InputText.Text;
             for(int i = 0; i < TagUtility.SpecifyStr.Length; i++) {
-                xx = xx.Replace(TagUtility.SpecifyStr[i], "");
+                hexText = hexText.Replace(TagUtility.SpecifyStr[i], "");
             }
-            System.Text.StringBuilder aaa = TagUtility.InsertInteralStrToOriginalStr(xx, " ");
-            byte[] data = TagUtility.StringArrayToByteArray(aaa);
+            System.Text.StringBuilder spacedHex = TagUtility.InsertInteralStrToOriginalStr(hexText, " ");
+            byte[] data = TagUtility.StringArrayToByteArray(spacedHex);
             writeCharacteristics.WriteAsync(data);
         }
         void Clear(object sender, EventArgs e) {
@@ -65,21 +65,19 @@ namespace BlueTooth1 {
         /// Runs when the adapter reports a connection: subscribes to the notify characteristic and
         /// looks up the write characteristic on the same service.
         /// </summary>
-        async void OnDeviceDiscovered(object sender, DeviceEventArgs e) {
+        async void OnDeviceConnected(object sender, DeviceEventArgs e) {
             device = e.Device;
 
             try {
-                var sevice = await device.GetServiceAsync(Guid.Parse("0003cdd0-0000-1000-8000-00805f9b0131"));
-                var notifyCharacteristicsAA = await sevice.GetCharacteristicAsync(Guid.Parse("0003cdd1-0000-1000-8000-00805f9b0131"));
-                notifyCharacteristics = notifyCharacteristicsAA;
+                var service = await device.GetServiceAsync(Guid.Parse("0003cdd0-0000-1000-8000-00805f9b0131"));
+                notifyCharacteristics = await service.GetCharacteristicAsync(Guid.Parse("0003cdd1-0000-1000-8000-00805f9b0131"));
 
                 // Notifications are enabled before the handler is attached, so a value arriving in
                 // between is not logged.
                 await notifyCharacteristics.StartUpdatesAsync();
 
                 notifyCharacteristics.ValueUpdated += CharacteristicNotifyOnValueUpdated;
-                var writeCharacteristicsAA = await sevice.GetCharacteristicAsync(Guid.Parse("0003cdd2-0000-1000-8000-00805f9b0131"));
-                writeCharacteristics = writeCharacteristicsAA;
+                writeCharacteristics = await service.GetCharacteristicAsync(Guid.Parse("0003cdd2-0000-1000-8000-00805f9b0131"));
         
                 // Closes the connecting/success popups once the characteristics are ready.
                 if(PopupNavigation.PopupStack.Count > 0) {
@@ -117,7 +115,7 @@ namespace BlueTooth1 {
 
         protected override async void OnAppearing() {
             // Subscribed before connecting so the connection event is not missed.
-            adapter.DeviceConnected += OnDeviceDiscovered;
+            adapter.DeviceConnected += OnDeviceConnected;
            
             try {
                 var progressDialog = new MyProgressDialog($"Connecting to  {device.Name}...", false);
@@ -138,7 +136,7 @@ namespace BlueTooth1 {
         protected override void OnDisappearing() {
             if(notifyCharacteristics != null)
                 notifyCharacteristics.ValueUpdated -= CharacteristicNotifyOnValueUpdated;
-            adapter.DeviceConnected -= OnDeviceDiscovered;
+            adapter.DeviceConnected -= OnDeviceConnected;
             DisconnectDevice();
         }
     }

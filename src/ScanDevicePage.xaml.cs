@@ -46,8 +46,8 @@ namespace BlueTooth1
 
         async void StartScanning()
         {
-            MyProgressDialog etu = new MyProgressDialog("Scanning Device...", false);
-            await Navigation.PushPopupAsync(etu);
+            MyProgressDialog scanningDialog = new MyProgressDialog("Scanning Device...", false);
+            await Navigation.PushPopupAsync(scanningDialog);
 
             // A tap during a running scan stops it instead of starting another; the popup is still
             // pushed first.

@@ -24,13 +24,8 @@ namespace BlueTooth1.Controls
             BindableProperty.Create(nameof(Byte_3), typeof(string), typeof(BlockCell), null, BindingMode.TwoWay, null, null);
         public static readonly BindableProperty Byte_4Property =
             BindableProperty.Create(nameof(Byte_4), typeof(string), typeof(BlockCell), null, BindingMode.TwoWay, null, null);
-        /// <summary>
-        /// This property is registered under the name "ButtonEnable" rather than
-        /// nameof(ASCIIContent), so XAML bindings and property-change events use "ButtonEnable"
-        /// while code reads it through ASCIIContent.
-        /// </summary>
         public static readonly BindableProperty ASCIIContentProperty =
-            BindableProperty.Create("ButtonEnable", typeof(string), typeof(BlockCell), null, BindingMode.TwoWay, null, null);
+            BindableProperty.Create(nameof(ASCIIContent), typeof(string), typeof(BlockCell), null, BindingMode.TwoWay, null, null);
 
         public BlockCell()
         {
@@ -104,7 +99,7 @@ namespace BlueTooth1.Controls
                 Byte_2Label.Text = Byte_2;
                 Byte_3Label.Text = Byte_3;
                 Byte_4Label.Text = Byte_4;
-                ButtonEnableLabel.Text = ASCIIContent;
+                ASCIIContentLabel.Text = ASCIIContent;
             }
         }
     }

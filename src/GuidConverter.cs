@@ -11,8 +11,7 @@ namespace BlueTooth1
 		public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
 		{
 			// Unboxing cast; a null or non-Guid value throws instead of producing text.
-			var result = ((Guid)value).ToString();
-            return result;
+			return ((Guid)value).ToString();
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)

@@ -23,8 +23,7 @@ namespace BlueTooth1
             this.mISO14443A_TAG        = mtag;
             mBlockValues               = mtag.getBlockValues();
             listView1.ItemsSource      = LoadData();
-            System.Text.StringBuilder value = TagUtility.InsertInteralStrToOriginalStr(mISO14443A_TAG.UID, ":");
-            IDLabel.Text               = " ID : " + value;
+            IDLabel.Text               = " ID : " + TagUtility.InsertInteralStrToOriginalStr(mISO14443A_TAG.UID, ":");
             ATQALabel.Text             = " ATQA : 0x" + mISO14443A_TAG.ATQA;
             SAKLabel.Text              = " SAK : 0x" + mISO14443A_TAG.SAK;
         }

@@ -126,7 +126,7 @@ namespace BlueTooth1
         /// ATQA, byte 4 is SAK, and everything from byte 5 up to the last byte is the UID. The last
         /// byte is skipped by the loop.
         /// </summary>
-        public ISO14443A_TAG(Plugin.BLE.Abstractions.Contracts.IDevice mDevice, Plugin.BLE.Abstractions.Contracts.ICharacteristic notify, Plugin.BLE.Abstractions.Contracts.ICharacteristic write, string[] tempStr)
+        public ISO14443A_TAG(IDevice mDevice, ICharacteristic notify, ICharacteristic write, string[] tempStr)
         {
             this.device = mDevice;
             this.notifyCharacteristics = notify;
@@ -168,7 +168,7 @@ namespace BlueTooth1
         /// </summary>
         public void ReadAllBlocks()
         {
-            Xamarin.Forms.MessagingCenter.Send(TagDetailsPage.mTagDetailsPage, "SHOWPROGRESSDIALOG");
+            MessagingCenter.Send(TagDetailsPage.mTagDetailsPage, "SHOWPROGRESSDIALOG");
 
             myBlockValues.Clear();
             if (ClassName.Equals("NTAG 2X3") || ClassName.Equals("Ultralight C"))
@@ -192,7 +192,7 @@ namespace BlueTooth1
             {
                 this.updatedTimes = Mifare1KAllSectors;
                 this.updatedFixedTimes = this.updatedTimes;
-                RWManipulate.readMiFareSector(device, this.writeCharacteristics, KeyDataList[0].Type, (byte)0x00, KeyDataList[0].Value, this.UID);
+                RWManipulate.readMiFareSector(device, this.writeCharacteristics, KeyDataList[0].Type, 0x00, KeyDataList[0].Value, this.UID);
             }
             else
             {
@@ -202,7 +202,7 @@ namespace BlueTooth1
                 this.updatedTimes = (Convert.ToInt16(Math.Ceiling((double)BlockCounts / 4)));
                 this.updatedFixedTimes = this.updatedTimes;
                 this.specifyblockToRead = 0;
-                RWManipulate.readISO14443AFourBlocks(device, this.writeCharacteristics, (byte)0x00);
+                RWManipulate.readISO14443AFourBlocks(device, this.writeCharacteristics, 0x00);
             }
         }
 

@@ -3,7 +3,6 @@ using Rg.Plugins.Popup.Extensions;
 using Rg.Plugins.Popup.Services;
 using System;
 using System.Collections.Generic;
-using System.Text;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -22,8 +21,7 @@ namespace BlueTooth1
 			mISO15693_TAG = mtag;
 			mBlockValues = mtag.getBlockValues();
 			listView1.ItemsSource = LoadData();
-			StringBuilder temp =BlueTooth1.Utility.TagUtility.InsertInteralStrToOriginalStr(mISO15693_TAG.UID, ":");
-			this.IDLabel.Text = " ID : "+temp;
+			this.IDLabel.Text = " ID : "+BlueTooth1.Utility.TagUtility.InsertInteralStrToOriginalStr(mISO15693_TAG.UID, ":");
 			// The XAML labels are named for ATQA/SAK but this page fills them with AFI and DSFID.
 			this.ATQALabel.Text = " AFI : 0x"+ mISO15693_TAG.AFI;
 			this.SAKLabel.Text = " DSFID : 0x"+ mISO15693_TAG.DSFID;
@@ -98,11 +96,11 @@ namespace BlueTooth1
 
 			{
 				string mASCIIContent = "|"+
-				BlueTooth1.Utility.TagUtility.HexStrCovertToChar((mBlockValues[i + 0])) 
-				+ BlueTooth1.Utility.TagUtility.HexStrCovertToChar((mBlockValues[i + 1])) 
-				+ BlueTooth1.Utility.TagUtility.HexStrCovertToChar((mBlockValues[i + 2])) 
-				+ BlueTooth1.Utility.TagUtility.HexStrCovertToChar((mBlockValues[i + 3])) + "|";
-				CustomBlock(mBlockList,mSeqCount, false, (mBlockValues[0 + i]), (mBlockValues[1 + i]), (mBlockValues[2 + i]), (mBlockValues[3 + i]), mASCIIContent);
+				BlueTooth1.Utility.TagUtility.HexStrCovertToChar(mBlockValues[i + 0]) 
+				+ BlueTooth1.Utility.TagUtility.HexStrCovertToChar(mBlockValues[i + 1]) 
+				+ BlueTooth1.Utility.TagUtility.HexStrCovertToChar(mBlockValues[i + 2]) 
+				+ BlueTooth1.Utility.TagUtility.HexStrCovertToChar(mBlockValues[i + 3]) + "|";
+				CustomBlock(mBlockList,mSeqCount, false, mBlockValues[0 + i], mBlockValues[1 + i], mBlockValues[2 + i], mBlockValues[3 + i], mASCIIContent);
 				mSeqCount++;
 
 			}

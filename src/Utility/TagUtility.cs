@@ -83,22 +83,19 @@ namespace BlueTooth1.Utility
 
         public static string INTtoHEXStr(Int32 num)
         {
-            string str = num.ToString("X2");
-            return str;
+            return num.ToString("X2");
         }
 
         public static byte INTtoHEXByte(Int32 num)
         {
-            // The value is cast to byte, so num must be between 0 and 255. For larger values, "X2"
-            // produces more than two digits and Convert.ToByte throws.
-            byte B = Convert.ToByte(num.ToString("X2"), 16);
-            return B;
+            // The value goes through two hex digits, so num must be between 0 and 255. For larger
+            // values, "X2" produces more than two digits and Convert.ToByte throws.
+            return Convert.ToByte(num.ToString("X2"), 16);
         }
 
         public static int HEXStrtoINT(string str)
         {
-            int INT = Convert.ToInt32(str, 16);
-            return INT;
+            return Convert.ToInt32(str, 16);
         }
 
 
@@ -140,9 +137,9 @@ namespace BlueTooth1.Utility
             int CharInt = Convert.ToInt32(valueStr, 16);
             // Each output is padded so that non-printable bytes take up about the same width as a
             // full-width glyph.
-            if (CharInt < (Int32)'!')
+            if (CharInt < '!')
             {
-                if (CharInt == (Int32)' ')
+                if (CharInt == ' ')
                 {
                     valueStrChange = "    ";
                 }
@@ -151,7 +148,7 @@ namespace BlueTooth1.Utility
                     valueStrChange = " ·  ";
                 }
             }
-            else if (CharInt >= (Int32)'!' && CharInt <= (Int32)'~')
+            else if (CharInt >= '!' && CharInt <= '~')
             {
                 valueStrChange = char.ConvertFromUtf32(CharInt + 65248);
             }
@@ -167,9 +164,9 @@ namespace BlueTooth1.Utility
         {
             string valueStrChange;
             int CharInt = Convert.ToInt32(valueStr, 16);
-            if (CharInt < (Int32)'!')
+            if (CharInt < '!')
             {
-                if (CharInt == (Int32)' ')
+                if (CharInt == ' ')
                 {
                     valueStrChange = " ";
                 }
@@ -178,7 +175,7 @@ namespace BlueTooth1.Utility
                     valueStrChange = " ";
                 }
             }
-            else if (CharInt >= (Int32)'!' && CharInt <= (Int32)'~')
+            else if (CharInt >= '!' && CharInt <= '~')
             {
                 valueStrChange = char.ConvertFromUtf32(CharInt);
             }
@@ -202,8 +199,7 @@ namespace BlueTooth1.Utility
                 // byte.
                 tempArrary[temp.Length] ^= temp[i];
             }
-            temp = tempArrary;
-            return temp;
+            return tempArrary;
         }
 
         public static StringBuilder InsertInteralStrToOriginalStr(string temp, string interal)

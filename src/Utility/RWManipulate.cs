@@ -53,8 +53,8 @@ namespace BlueTooth1.Utility
 
             if (writeCharacteristics != null)
             {
-                // The first byte of each frame appears to be its length: three bytes here, four in
-                // the 15693 detect frame.
+                // The first byte of each frame is its length without the checksum: three bytes
+                // here, four in the 15693 detect frame.
                 writeCharacteristics.WriteAsync(TagUtility.addXORChecksum(new byte[] { 0x03, 0x03, 0x00 }));
             }
         }
@@ -155,8 +155,7 @@ namespace BlueTooth1.Utility
             // ignored.
             byte[] writeValueBytes = TagUtility.StringArrayToByteArray(TagUtility.InsertInteralStrToOriginalStr(writeValue, " "));
 
-            // The frame is 30 bytes (0x1E) plus the checksum, so it is 31 bytes long, assuming the
-            // checksum adds one byte.
+            // The frame is 30 bytes (0x1E) plus the one checksum byte, so it is 31 bytes long.
             byte[] writeAllCommand = TagUtility.addXORChecksum(new byte[] {   0x1E , 0x08 , keyId ,specifyBlock , keyValueBytes[0], keyValueBytes[1], keyValueBytes[2], keyValueBytes[3], keyValueBytes[4], keyValueBytes[5],
                                     uidValueBytes[0], uidValueBytes[1], uidValueBytes[2], uidValueBytes[3],
                                     writeValueBytes[0], writeValueBytes[1], writeValueBytes[2], writeValueBytes[3], writeValueBytes[4], writeValueBytes[5], writeValueBytes[6], writeValueBytes[7],
@@ -189,8 +188,7 @@ namespace BlueTooth1.Utility
             }
             await Task.Delay(10);
 
-            // Seven bytes assume the checksummed frame is exactly 31 long; a longer result would
-            // overrun this buffer.
+            // Seven bytes are what is left of the 31-byte checksummed frame.
             writeCommandTemp = new byte[7];
 
             for (int i = 24; i < writeAllCommand.Length; i++)

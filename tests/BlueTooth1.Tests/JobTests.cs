@@ -11,7 +11,7 @@ namespace BlueTooth1.Tests
     public class JobTests
     {
         [Fact]
-        public void J01_StartShowsTheScanPage()
+        public void StartShowsTheScanPage()
         {
             using (var s = new AppSession())
             {
@@ -22,7 +22,7 @@ namespace BlueTooth1.Tests
         }
 
         [Fact]
-        public void J02_ScanTimesOutWhileTheReaderIsOffAndFindsItOnceOn()
+        public void ScanTimesOutWhileTheReaderIsOffAndFindsItOnceOn()
         {
             using (var s = new AppSession())
             {
@@ -40,7 +40,7 @@ namespace BlueTooth1.Tests
         }
 
         [Fact]
-        public void J03_ConnectsAndPollsBothProtocolsInTurn()
+        public void ConnectsAndPollsBothProtocolsInTurn()
         {
             using (var s = new AppSession())
             {
@@ -57,7 +57,7 @@ namespace BlueTooth1.Tests
         }
 
         [Fact]
-        public void J03_ReaderOffAtConnectGoesBackToTheScanPage()
+        public void ReaderOffAtConnectGoesBackToTheScanPage()
         {
             using (var s = new AppSession())
             {
@@ -73,7 +73,7 @@ namespace BlueTooth1.Tests
         [InlineData("ntag213.tag", "NTAG 2X3", 40)]
         [InlineData("ntag215.tag", "NTAG 2X5", 130)]
         [InlineData("ntag216.tag", "NTAG 2X6", 226)]
-        public void J04_Type2TagsAreClassifiedAndTheirPagesShown(string tag, string title, int pages)
+        public void Type2TagsAreClassifiedAndTheirPagesShown(string tag, string title, int pages)
         {
             using (var s = new AppSession(tag))
             {
@@ -92,7 +92,7 @@ namespace BlueTooth1.Tests
         [Theory]
         [InlineData("mifare1k_4byte.tag", "MiFare 1K 4Byte", " ATQA : 0x0004", "row 1: [00] A1 B2 C3 D4 ")]
         [InlineData("mifare1k_7byte.tag", "MiFare 1K 7Byte", " ATQA : 0x0044", "row 1: [00] 04 5A 6B 7C 8D 9E AF ")]
-        public void J05_MifareClassicSectorsAreShown(string tag, string title, string atqa, string firstRow)
+        public void MifareClassicSectorsAreShown(string tag, string title, string atqa, string firstRow)
         {
             using (var s = new AppSession(tag))
             {
@@ -110,7 +110,7 @@ namespace BlueTooth1.Tests
         }
 
         [Fact]
-        public void J06_Iso15693TagIsShown()
+        public void Iso15693TagIsShown()
         {
             using (var s = new AppSession("slix.tag"))
             {
@@ -126,7 +126,7 @@ namespace BlueTooth1.Tests
         }
 
         [Fact]
-        public void J07_UnknownCardIsReportedAndPollingGoesOn()
+        public void UnknownCardIsReportedAndPollingGoesOn()
         {
             using (var s = new AppSession("unknown.tag"))
             {
@@ -138,7 +138,7 @@ namespace BlueTooth1.Tests
         }
 
         [Fact]
-        public void J08_WritesAType2PageAndRefusesMistakes()
+        public void WritesAType2PageAndRefusesMistakes()
         {
             using (var s = new AppSession("ntag213.tag"))
             {
@@ -155,7 +155,7 @@ namespace BlueTooth1.Tests
         }
 
         [Fact]
-        public void J09_WritesAnIso15693Block()
+        public void WritesAnIso15693Block()
         {
             using (var s = new AppSession("slix.tag"))
             {
@@ -167,7 +167,7 @@ namespace BlueTooth1.Tests
         }
 
         [Fact]
-        public void J10_WritesAMifareDataBlockWithTheRightKeyOnly()
+        public void WritesAMifareDataBlockWithTheRightKeyOnly()
         {
             using (var s = new AppSession("mifare1k_4byte.tag"))
             {
@@ -183,7 +183,7 @@ namespace BlueTooth1.Tests
         }
 
         [Fact]
-        public void J11_WritesASectorTrailerAndReadsWithTheNewKey()
+        public void WritesASectorTrailerAndReadsWithTheNewKey()
         {
             using (var s = new AppSession("mifare1k_4byte.tag"))
             {
@@ -196,7 +196,7 @@ namespace BlueTooth1.Tests
         }
 
         [Fact]
-        public void J12_AnotherSector0KeyIsTypedAndRefreshed()
+        public void AnotherSector0KeyIsTypedAndRefreshed()
         {
             using (var s = new AppSession("mifare1k_otherkey.tag"))
             {
@@ -208,7 +208,7 @@ namespace BlueTooth1.Tests
         }
 
         [Fact]
-        public void J13_AboutShowsBothVersionsAndPollingResumes()
+        public void AboutShowsBothVersionsAndPollingResumes()
         {
             using (var s = new AppSession())
             {
@@ -226,7 +226,7 @@ namespace BlueTooth1.Tests
         }
 
         [Fact]
-        public void J14_DisconnectSwitchesRfOffAndClosesTheLink()
+        public void DisconnectSwitchesRfOffAndClosesTheLink()
         {
             using (var s = new AppSession())
             {
@@ -241,7 +241,7 @@ namespace BlueTooth1.Tests
         }
 
         [Fact]
-        public void J15_LostLinkGoesBackToTheScanPage()
+        public void LostLinkGoesBackToTheScanPage()
         {
             using (var s = new AppSession())
             {
@@ -259,7 +259,7 @@ namespace BlueTooth1.Tests
         }
 
         [Fact]
-        public void J16_BackFromTheDetailsPollsAgain()
+        public void BackFromTheDetailsPollsAgain()
         {
             using (var s = new AppSession("ntag213.tag"))
             {

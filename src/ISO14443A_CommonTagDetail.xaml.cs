@@ -63,7 +63,7 @@ namespace BlueTooth1
 
             Navigation.PushPopupAsync(inputDialog);
         }
-        #region MyRegion
+        #region Memory rows
 
         public void CustomBlock(List<BlockClass> mBlockValues,int mSeqCount, bool mLock,  string mByte_1, string mByte_2 ,  string mByte_3,  string mByte_4,string mASCIIContent )
         {
@@ -72,7 +72,7 @@ namespace BlueTooth1
 
         public IList<BlockClass> LoadData()
         {
-            List<BlockClass> mBlockValues = new List<BlockClass>();
+            List<BlockClass> mBlockList = new List<BlockClass>();
             int mSeqCount = 0;
             // Each pass consumes four byte strings and emits one row, so row Seq = i / 4. For
             // example, i = 20 gives page 5. A count that is not a multiple of four would index
@@ -89,13 +89,13 @@ namespace BlueTooth1
                     case 8:
                     case 12:
                         if (i == 0)
-                            CustomBlock(mBlockValues, mSeqCount, true, this.mBlockValues[i], this.mBlockValues[i + 1], this.mBlockValues[i + 2], this.mBlockValues[i + 3], "(UID0-UID2, BCD0)");
+                            CustomBlock(mBlockList, mSeqCount, true, this.mBlockValues[i], this.mBlockValues[i + 1], this.mBlockValues[i + 2], this.mBlockValues[i + 3], "(UID0-UID2, BCD0)");
                         else if (i == 4)
-                            CustomBlock(mBlockValues, mSeqCount, true, this.mBlockValues[i], this.mBlockValues[i + 1], this.mBlockValues[i + 2], this.mBlockValues[i + 3], "(UID3-UID6)");
+                            CustomBlock(mBlockList, mSeqCount, true, this.mBlockValues[i], this.mBlockValues[i + 1], this.mBlockValues[i + 2], this.mBlockValues[i + 3], "(UID3-UID6)");
                         else if (i == 8)
-                            CustomBlock(mBlockValues, mSeqCount, false, this.mBlockValues[i], this.mBlockValues[i + 1], this.mBlockValues[i + 2], this.mBlockValues[i + 3], "(BCC1, INT, LOCK0-LOCK1)");
+                            CustomBlock(mBlockList, mSeqCount, false, this.mBlockValues[i], this.mBlockValues[i + 1], this.mBlockValues[i + 2], this.mBlockValues[i + 3], "(BCC1, INT, LOCK0-LOCK1)");
                         else if (i == 12)
-                            CustomBlock(mBlockValues, mSeqCount, false, this.mBlockValues[i], this.mBlockValues[i + 1], this.mBlockValues[i + 2], this.mBlockValues[i + 3], "(OTP0-OTP3)");
+                            CustomBlock(mBlockList, mSeqCount, false, this.mBlockValues[i], this.mBlockValues[i + 1], this.mBlockValues[i + 2], this.mBlockValues[i + 3], "(OTP0-OTP3)");
 
                         // In a for loop, continue still runs the i += 4 and mSeqCount++ iterator,
                         // so header pages advance the page number the same as data pages do.
@@ -106,13 +106,13 @@ namespace BlueTooth1
                         string content = "|" + TagUtility.HexStrCovertToChar(this.mBlockValues[i]) + TagUtility.HexStrCovertToChar(this.mBlockValues[i + 1]) +
                             TagUtility.HexStrCovertToChar(this.mBlockValues[i + 2]) + TagUtility.HexStrCovertToChar(this.mBlockValues[i + 3])+"|";//每個block內容
  
-                        CustomBlock(mBlockValues, mSeqCount, false, this.mBlockValues[i], this.mBlockValues[i + 1], this.mBlockValues[i + 2], this.mBlockValues[i + 3], content);
+                        CustomBlock(mBlockList, mSeqCount, false, this.mBlockValues[i], this.mBlockValues[i + 1], this.mBlockValues[i + 2], this.mBlockValues[i + 3], content);
                         break;
                 }
                     
             }
 
-            return mBlockValues;
+            return mBlockList;
         }
         #endregion
     }
